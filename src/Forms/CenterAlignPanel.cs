@@ -1,0 +1,98 @@
+using System.Drawing;
+using System.Windows.Forms;
+using System.Windows.Forms.Layout;
+using Obrabex.Sdx.Controls;
+
+namespace Obrabex.SystemTray.Forms
+{
+    /// <summary>
+    /// Lays out its children in one horizontal row, centred across the width and optionally centred
+    /// vertically.
+    /// </summary>
+    internal class CenterAlignPanel : Panel
+    {
+        public override LayoutEngine LayoutEngine
+        {
+            get
+            {
+                return new CenterAlignPanelHorizontialLayoutEngine();
+            }
+        }
+
+        private VerticalAlignment _verticalAligment;
+        [System.ComponentModel.Category("Appearance")]
+        public VerticalAlignment VerticalAligment 
+        {
+            get
+            { 
+                return _verticalAligment;
+            }
+            set
+            {
+                // Layout runs again only when the value actually changes.
+                if (_verticalAligment != value)
+                {
+                    _verticalAligment = value;
+                    PerformLayout();
+                }
+            }
+        }
+    }
+
+    internal class CenterAlignPanelHorizontialLayoutEngine : LayoutEngine
+    {
+        public override void InitLayout(object child, BoundsSpecified specified)
+        {
+            base.InitLayout(child, specified);
+        }
+
+        /// <summary>
+        /// Example: with client width 300 and children totalling 100 including margins, x starts at
+        /// 150 - 50 = 100. If the row is not narrower than the client area, it starts at the left
+        /// edge.
+        /// </summary>
+        public override bool Layout(object container, LayoutEventArgs layoutEventArgs)
+        {
+            CenterAlignPanel l = container as CenterAlignPanel;
+
+            Rectangle client = l.DisplayRectangle;
+
+            Size t = Size.Empty;
+            foreach (Control c in l.Controls)
+            {
+                if (c.AutoSize)
+                {
+                    c.Size = c.GetPreferredSize(Size.Empty);
+                }
+                t.Width += (c.Width) + (c.Margin.Size.Width);
+            }
+
+            int x = client.X;
+
+            if (t.Width < client.Width)
+            {
+                x = client.Width / 2 - t.Width / 2;
+            }
+
+            int y = client.Y;
+            foreach (Control c in l.Controls)
+            {
+                if (!c.Visible)
+                {
+                    continue;
+                }
+
+                int i = y;
+                if (l.VerticalAligment == VerticalAlignment.Middle)
+                {
+                    i = (client.Height / 2) - ((c.Height + c.Margin.Top) / 2);
+                }
+
+                c.Location = new Point(x, i);
+                x += c.Width + c.Margin.Size.Width;
+            }
+            // Returning false tells the parent that its own layout does not need to run again.
+            return false;
+        }
+    }
+}
