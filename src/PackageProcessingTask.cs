@@ -159,7 +159,7 @@ namespace Obrabex.SystemTray
 				Trace.WriteLine("Package Task failed");
 				Trace.WriteLine(ex.ToString());
 
-				Info.Status = new TaskStatus(Info.Status.Code, StatusSubCode.Retrying)
+				Info.Status = new TaskStatus(Info.Status.Code, StatusSubCode.Failed)
 				{
 					ErrorMessage = ex.Message,
 				};

@@ -86,7 +86,7 @@ namespace Obrabex.SystemTray
         {
             foreach (
                 var t in _tasks.FindAll(
-                    x => x.Info.Status.Code == StatusCode.Retry && x.Info.Status.SubCode == StatusSubCode.Failed))
+                    x => x.Info.Status.SubCode == StatusSubCode.Failed))
             {
                 t.Reset();
             }
@@ -161,10 +161,10 @@ namespace Obrabex.SystemTray
                     }
                     if (needStart)
                     {
-                        // Only Pending tasks are bound by the upload limit; Retry tasks start as
-                        // soon as they are due.
-                        if (task.Info.Status.Code == StatusCode.Retry
-                            || (task.Info.Status.Code == StatusCode.Pending && CanStartUpload()))
+                        // Only uploads are bound by the upload limit; registrations start as soon
+                        // as they are due.
+                        if (task.Info.Status.Code == StatusCode.RegistrationProcessing
+                            || (task.Info.Status.Code == StatusCode.UploadProcessing && CanStartUpload()))
                         {
                             System.Diagnostics.Trace.WriteLine("Processor starting task " + task.Info.Id);
                             lock (task)
@@ -226,10 +226,10 @@ namespace Obrabex.SystemTray
         {
             lock (_lock)
             {
-                List<PackageProcessingTask> uploads = _tasks.FindAll(o => o.IsRunning && o.Info.Status.Code == StatusCode.Pending);
+                List<PackageProcessingTask> uploads = _tasks.FindAll(o => o.IsRunning && o.Info.Status.Code == StatusCode.UploadProcessing);
 
-                // A null MaxConcurrentUploads makes the lifted comparison false, so no Pending
-                // task starts until a limit is set. With a limit of 2 and two Pending uploads
+                // A null MaxConcurrentUploads makes the lifted comparison false, so no upload
+                // starts until a limit is set. With a limit of 2 and two uploads
                 // running, 2 < 2 fails and a third waits for a later tick.
                 if (uploads.Count < MaxConcurrentUploads && MaxConcurrentUploads != null)
                 {

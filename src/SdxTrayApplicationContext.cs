@@ -77,7 +77,7 @@ namespace Obrabex.SystemTray
         {
             System.Diagnostics.Trace.WriteLine("[SdxTrayApplicationContext] Starting application");
             System.Diagnostics.Trace.WriteLine(string.Format("[SdxTrayApplicationContext] AuthServer: {0}",
-                                                   ClientServer.CSLib.AuthServerProfile.Current));
+                                                   Sdx.ClientServer.CSLib.AuthServerProfile.Current));
 
             // The default connection limit is 2. In publishing actions that's not sufficient.
             ServicePointManager.DefaultConnectionLimit = 10;
@@ -96,7 +96,7 @@ namespace Obrabex.SystemTray
             // The form must exist before CreateOperation. Creating the first control installs the
             // Windows Forms synchronization context on this thread, the operation captures that
             // context, and so every later Post runs on this UI thread.
-            MainForm = new HiddenForm();
+            MainForm = Program.MainForm = new HiddenForm();
             _asyncOperation = System.ComponentModel.AsyncOperationManager.CreateOperation(null);
             MainForm.Show();
 
@@ -460,6 +460,7 @@ namespace Obrabex.SystemTray
             if (e.Cancelled)
             {
                 Exit();
+                return;
             }
 
             //check for any errors
@@ -502,7 +503,11 @@ namespace Obrabex.SystemTray
                                  = new Sdx.Controls.ContainerCorruptedExceptionHandler(e.Error
                                                                                 as Obrabex.Sdx.Container.ContainerCorruptedException);
                     Sdx.Controls.ExceptionHandlerResult result = exceptionHandler.Handle(_parentWindow);
-                    if (result != Sdx.Controls.ExceptionHandlerResult.Ok)
+                    if (result == Sdx.Controls.ExceptionHandlerResult.Retry)
+                    {
+                        DoContainerOpen(_containerPath);
+                    }
+                    else
                     {
                         Exit();
                     }

@@ -50,12 +50,12 @@ namespace Obrabex.SystemTray.Com {
             try {
                 var opener = ComUiHelper.GetContainerOpener();
                 opener.OpenContainer(packagePath, new SdxWindowWrapper(_parentHwnd));
-                // Replaces any earlier reader. A null reader is reported as Cancel.
+                // Replaces any earlier reader. A null reader is reported as Cancelled.
                 _reader = opener.Reader;
                 _mai = opener.MediaAccessInfo;
                 _packageLabel = opener.PackageLabel;
 
-                return _reader != null ? OpenPackageResult.Success : OpenPackageResult.Cancel;
+                return _reader != null ? OpenPackageResult.Ok : OpenPackageResult.Cancelled;
 
             } catch (Exception e) {
                 Trace.WriteLine("[ComPackageExtractor::OpenPackage] Exception");
@@ -86,7 +86,7 @@ namespace Obrabex.SystemTray.Com {
 
 
         public void ViewPackage(string packagePath, bool deleteOnClose) {
-            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SDXCreator.exe");
+            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sdxcreator.exe");
             Process.Start(path, packagePath);
         }
 

@@ -228,8 +228,8 @@ namespace Obrabex.SystemTray.Com
 
 
     /// <summary>
-    /// Ok = 0, AccessDenied = 1, Failed = 2. These are not flags, so compare values rather than
-    /// combining them.
+    /// Ok = 0, AccessDenied = 1, Failed = 2, Cancelled = 3. These are not flags, so compare values
+    /// rather than combining them.
     /// </summary>
     [ ComVisible( true ) ]
     public enum OpenPackageResult
@@ -247,6 +247,11 @@ namespace Obrabex.SystemTray.Com
         /// <summary>
         /// An unspecified error occurred
         /// </summary>
-        Failed
+        Failed,
+
+        /// <summary>
+        /// The user cancelled the open
+        /// </summary>
+        Cancelled
     };
 }

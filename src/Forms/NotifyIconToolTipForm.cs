@@ -36,12 +36,13 @@ namespace Obrabex.SystemTray.Forms
 
         /// <summary>
         /// BeginInvoke runs UpdateUI on the form's thread without blocking whoever raised the
-        /// event; it needs the window handle to exist already.
+        /// event. Before the handle exists there is nothing to update: OnLoad draws the state.
         /// </summary>
         private void OnSessionChanged(object sender, SessionChangeEventArgs e)
         {
             // Update User Interface
-            BeginInvoke(new MethodInvoker(UpdateUI));
+            if (IsHandleCreated)
+                BeginInvoke(new MethodInvoker(UpdateUI));
         }
 
         protected override void OnSizeChanged(EventArgs e)
@@ -54,10 +55,8 @@ namespace Obrabex.SystemTray.Forms
 
         protected override void OnLoad(EventArgs e)
         {
-            SubTextLinkLabel.Text = "You are currently signed out";
-            // An empty link area makes no part of the text clickable, so the label reads as plain
-            // text.
-            SubTextLinkLabel.LinkArea = new LinkArea(0, 0);
+            // Draws the current state, which may have changed before the form was first shown.
+            UpdateUI();
             base.OnLoad(e);
         }
 
@@ -123,7 +122,7 @@ namespace Obrabex.SystemTray.Forms
                 SubTextLinkLabel.Text = string.Format("You are signed in as {0}", SessionManager.Current.UserAccountInformation.UserPrincipalName);
                 SubTextLinkLabel.LinkArea = new LinkArea(0, 0);
                 // Add infromation items
-                if (SessionManager.Current.ConnectionType == ConnectionType.Cached)
+                if (SessionManager.Current.ConnectionType == ConnectionType.Offline)
                 {
                     AddInformationItem(Resources.server_warning, "Offline mode");
                 }
