@@ -69,8 +69,9 @@ namespace Obrabex.SystemTray
         {
             // A zero timeout returns at once. It succeeds when this thread already owns the mutex,
             // which a Mutex allows recursively, or when the mutex is free. It fails while another
-            // process in the session holds it.
-            return _instanceMutex.WaitOne(TimeSpan.Zero, true);
+            // process in the session holds it. Mono's named mutexes do not reach other processes, so
+            // a tray that answers on the session's IPC port is another instance too.
+            return _instanceMutex.WaitOne(TimeSpan.Zero, true) && !new ClientServices().IsTrayRunning();
         }
 
         public void StartApplication()
