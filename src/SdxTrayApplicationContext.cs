@@ -201,7 +201,9 @@ namespace Obrabex.SystemTray
                         // Clearing the field on close lets the next Show create a fresh form.
                         _form.FormClosed += delegate { _form = null; };
                         OnCreated(new SingleInstanceEventArgs<T>(_form));
-                        _form.Show(parent);
+                        // Mono's Form.Show throws for an owner that is not a form of this process,
+                        // such as another program's window handle; such a form is shown unowned.
+                        _form.Show(parent as Control);
                     }
                     else
                     {
@@ -232,7 +234,9 @@ namespace Obrabex.SystemTray
                                 _form = null; 
                             };
                         OnCreated(new SingleInstanceEventArgs<T>(_form));
-                        _form.Show(parent);
+                        // Mono's Form.Show throws for an owner that is not a form of this process,
+                        // such as another program's window handle; such a form is shown unowned.
+                        _form.Show(parent as Control);
                     }
                     else
                     {

@@ -30,8 +30,9 @@ namespace Obrabex.SystemTray.Ipc
                     return;
                 }
 
-                // Published objects must live as long as the tray, not for the default five minutes.
-                LifetimeServices.LeaseTime = TimeSpan.Zero;
+                // Published objects must live as long as the tray. .NET reads a zero lease time as
+                // infinite; Mono expires such leases at its first poll, so it gets a century instead.
+                LifetimeServices.LeaseTime = Type.GetType("Mono.Runtime") == null ? TimeSpan.Zero : TimeSpan.FromDays(36500);
 
                 IDictionary props = new Hashtable();
                 props["portName"] = portName;
