@@ -43,9 +43,9 @@ namespace Obrabex.SystemTray.Com {
         /// </summary>
         /// <returns>fully qualified path to the SDXCreator executable</returns>
         public string GetApplicationPath() {
-            // Resolved next to the running process's main module, so the path follows the location
-            // of the tray executable.
-            return Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "sdxcreator.exe");
+            // Resolved next to the tray executable. The process's main module is the runtime's own
+            // program under Mono, so the application's base directory is used.
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sdxcreator.exe");
         }
 
         /// <summary>

@@ -7,10 +7,20 @@ namespace Obrabex.Sdx.Project
 {
     public static class ProjectFactory
     {
-        /// <summary>Reads the header of a package file; ContainerCorruptedException when it is not a package.</summary>
+        /// <summary>
+        /// Reads the header of a package file. A file that is not a package gives a request with only
+        /// its path: opening it then reports the ContainerCorruptedException.
+        /// </summary>
         public static MountRequest GetMountRequest(string path)
         {
-            return PackageHeader.Read(path).ToMountRequest(path);
+            try
+            {
+                return PackageHeader.Read(path).ToMountRequest(path);
+            }
+            catch (Obrabex.Sdx.Container.ContainerCorruptedException)
+            {
+                return new MountRequest { FilePath = path };
+            }
         }
 
         /// <summary>A new, empty project owned by the account, with a fresh media id and label.</summary>
