@@ -42,7 +42,7 @@ namespace Obrabex.SystemTray.PopupMenu
                     StartCreator("/compose");
                     break;
                 case PopupCommandId.Settings:
-                    ShowSettings();
+                    Program.MainForm.ShowManageAccount();
                     break;
                 case PopupCommandId.CreateAccount:
                     OpenPage(AuthServerProfile.Current.CreateAccountUrl);
@@ -73,18 +73,6 @@ namespace Obrabex.SystemTray.PopupMenu
                 return;
             }
             SessionManager.SignOut();
-        }
-
-        private static void ShowSettings()
-        {
-            if (Program.MainForm != null)
-            {
-                Program.MainForm.ShowManageAccount();
-            }
-            else
-            {
-                new ManageAccount { StartPosition = FormStartPosition.CenterScreen }.Show();
-            }
         }
 
         /// <summary>
