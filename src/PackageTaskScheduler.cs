@@ -64,7 +64,9 @@ namespace Obrabex.SystemTray
             }
             lock (_lock)
             {
-                _tasks.Add(t);
+                // A task handed over while PostSignInThread queues the cached ones is queued once.
+                if (!_tasks.Exists(o => o.Info.Id == task.Id))
+                    _tasks.Add(t);
             }
         }
 

@@ -60,8 +60,8 @@ namespace Obrabex.SystemTray.Forms
 
             if (dlg.TaskDialogResult == (int)DialogResult.OK)
             {
-                // Plain concatenation relies on BaseDirectory ending with a directory separator.
-                var appPath = string.Format("{0}{1}", AppDomain.CurrentDomain.BaseDirectory, "sdxcreator.exe");
+                // BaseDirectory does not always end with a directory separator (a test host's does not).
+                var appPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sdxcreator.exe");
 
                 try
                 {
