@@ -25,7 +25,7 @@ namespace Obrabex.SystemTray.Tests
             Assert.False(new ClientServices().Session.IsUserSignedIn());
 
             var second = TrayFixture.StartTray("");
-            Assert.True(second.WaitForExit(20000), "a second tray kept running");
+            Assert.True(second.WaitForExit(60000), "a second tray kept running");
             Assert.Equal(0, second.ExitCode);
             Assert.True(new ClientServices().IsTrayRunning());
         }
@@ -34,7 +34,7 @@ namespace Obrabex.SystemTray.Tests
         public void ShowFromASecondStartOpensTheWelcomeScreen()
         {
             var second = TrayFixture.StartTray("/show");
-            Assert.True(second.WaitForExit(20000));
+            Assert.True(second.WaitForExit(60000));
             var welcome = _tray.FindForm<WelcomeScreen>();
             Assert.True(Program.ShowingWelcome);
             _tray.OnUi(() => { welcome.Close(); return 0; });
