@@ -122,8 +122,7 @@ namespace Obrabex.Sdx.Controls
         public bool ToolTipEnabled { get; set; }
 
         /// <summary>
-        /// Shown near the icon while the mouse moves over it and ToolTipEnabled is set. Its
-        /// window handle is created when it is set, so it can be invoked before it is first shown.
+        /// Shown near the icon while the mouse moves over it and ToolTipEnabled is set.
         /// </summary>
         public Form ToolTipForm
         {
@@ -132,10 +131,6 @@ namespace Obrabex.Sdx.Controls
             {
                 HideToolTip();
                 _toolTipForm = value;
-                if (value != null && !value.IsDisposed && !value.IsHandleCreated)
-                {
-                    value.Handle.ToString();
-                }
             }
         }
 

@@ -18,25 +18,13 @@ namespace Obrabex.Sdx.EsiLibrary
     public class PackageTaskCollection : IEnumerable<PackageTask>
     {
         const string FileName = "tasks.dat";
-        static readonly XmlSerializer Serializer = new XmlSerializer(typeof(List<PackageTask>));
         readonly UsersCache _owner;
         readonly List<PackageTask> _tasks = new List<PackageTask>();
 
         internal PackageTaskCollection(UsersCache owner)
         {
             _owner = owner;
-            var data = owner.ReadProtected(FileName);
-            if (data == null)
-                return;
-            try
-            {
-                using (var stream = new MemoryStream(data))
-                    _tasks.AddRange((List<PackageTask>)Serializer.Deserialize(stream));
-            }
-            catch (Exception ex)
-            {
-                Trace.WriteLine("[UsersCache] tasks not readable: " + ex.Message);
-            }
+            _tasks.AddRange(owner.ReadList<PackageTask>(FileName));
             foreach (var task in _tasks)
             {
                 var s = task.Status;
@@ -98,18 +86,7 @@ namespace Obrabex.Sdx.EsiLibrary
         {
             lock (_tasks)
             {
-                try
-                {
-                    using (var stream = new MemoryStream())
-                    {
-                        Serializer.Serialize(stream, _tasks);
-                        _owner.WriteProtected(FileName, stream.ToArray());
-                    }
-                }
-                catch (Exception ex)
-                {
-                    Trace.WriteLine("[UsersCache] saving tasks failed: " + ex);
-                }
+                _owner.WriteList(FileName, _tasks);
             }
         }
     }
@@ -121,7 +98,6 @@ namespace Obrabex.Sdx.EsiLibrary
     public class PackageTaskProgressCollection : IEnumerable<PackageTaskProgress>
     {
         const string FileName = "progress.dat";
-        static readonly XmlSerializer Serializer = new XmlSerializer(typeof(List<PackageTaskProgress>));
         readonly UsersCache _owner;
         readonly List<PackageTaskProgress> _items = new List<PackageTaskProgress>();
         DateTime _lastSave;
@@ -129,18 +105,7 @@ namespace Obrabex.Sdx.EsiLibrary
         internal PackageTaskProgressCollection(UsersCache owner)
         {
             _owner = owner;
-            var data = owner.ReadProtected(FileName);
-            if (data == null)
-                return;
-            try
-            {
-                using (var stream = new MemoryStream(data))
-                    _items.AddRange((List<PackageTaskProgress>)Serializer.Deserialize(stream));
-            }
-            catch (Exception ex)
-            {
-                Trace.WriteLine("[UsersCache] progress not readable: " + ex.Message);
-            }
+            _items.AddRange(owner.ReadList<PackageTaskProgress>(FileName));
             foreach (var item in _items)
             {
                 item.State = PackageTaskState.Idle;
@@ -207,19 +172,8 @@ namespace Obrabex.Sdx.EsiLibrary
         {
             lock (_items)
             {
-                try
-                {
-                    using (var stream = new MemoryStream())
-                    {
-                        Serializer.Serialize(stream, _items);
-                        _owner.WriteProtected(FileName, stream.ToArray());
-                    }
-                    _lastSave = DateTime.UtcNow;
-                }
-                catch (Exception ex)
-                {
-                    Trace.WriteLine("[UsersCache] saving progress failed: " + ex.Message);
-                }
+                _owner.WriteList(FileName, _items);
+                _lastSave = DateTime.UtcNow;
             }
         }
     }

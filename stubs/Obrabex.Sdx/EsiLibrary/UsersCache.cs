@@ -1,5 +1,7 @@
 // Stand-in for the maker's Obrabex.Sdx.EsiLibrary.UsersCache: a user's local state (queued tasks, their progress, the cached session for offline sign-in) under <LocalStore.Folder>/users/<user>/.
 using System;
+using System.Collections.Generic;
+using System.Xml.Serialization;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
@@ -90,6 +92,46 @@ namespace Obrabex.Sdx.EsiLibrary
             if (data == null)
                 Trace.WriteLine("[UsersCache] " + path + " does not open with the user's entropy; ignored");
             return data;
+        }
+
+        /// <summary>
+        /// The list stored in a cache file; empty when missing or unreadable.
+        /// </summary>
+        internal List<T> ReadList<T>(string name)
+        {
+            var data = ReadProtected(name);
+            if (data != null)
+            {
+                try
+                {
+                    using (var stream = new MemoryStream(data))
+                        return (List<T>)new XmlSerializer(typeof(List<T>)).Deserialize(stream);
+                }
+                catch (Exception ex)
+                {
+                    Trace.WriteLine("[UsersCache] " + name + " not readable: " + ex.Message);
+                }
+            }
+            return new List<T>();
+        }
+
+        /// <summary>
+        /// Stores the list in a cache file; a failure is only traced.
+        /// </summary>
+        internal void WriteList<T>(string name, List<T> items)
+        {
+            try
+            {
+                using (var stream = new MemoryStream())
+                {
+                    new XmlSerializer(typeof(List<T>)).Serialize(stream, items);
+                    WriteProtected(name, stream.ToArray());
+                }
+            }
+            catch (Exception ex)
+            {
+                Trace.WriteLine("[UsersCache] saving " + name + " failed: " + ex.Message);
+            }
         }
 
         internal void WriteProtected(string name, byte[] data)
