@@ -1,10 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
-using System.Linq;
+using System.IO;
 using Obrabex.Common.Crypto;
-using Obrabex.Sdx.Client.Tray;
-using Obrabex.Sdx.ClientServer.CSLib.cp.v1;
 using Obrabex.Sdx.Common;
 using Obrabex.Sdx.Controls.SharedUI;
 using Xunit;
@@ -19,17 +16,6 @@ namespace Obrabex.SystemTray.Tests
         public IpcTests(TrayFixture tray)
         {
             _tray = tray;
-        }
-
-        private class Listener : MarshalByRefObject, ILoginCallback
-        {
-            public readonly List<string> Events = new List<string>();
-
-            public void FireLoginEvent(UserAccountInfo info, bool loggedIn)
-            {
-                lock (Events)
-                    Events.Add((info == null ? "" : info.UserId) + loggedIn);
-            }
         }
 
         [Fact]
@@ -95,25 +81,43 @@ namespace Obrabex.SystemTray.Tests
         [Fact]
         public void RegisteredProgramsHearSignInAndSignOut()
         {
-            IApplication application = new ClientServices().Application;
-            var listener = new Listener();
-            var id = Guid.NewGuid();
-            application.RegisterApp(new RegisteredApp { Id = id, Callback = listener });
-            try
+            // The listener is the example's "watch", in a process of its own as registered programs are.
+            string example = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "ObrabexTray.Tests"), Path.Combine("examples", "ObrabexExample"));
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(example, "ObrabexExample.exe") + "\" watch")
             {
-                _tray.SignIn("alice", "alice123");
-                Assert.Equal("aliceTrue", listener.Events.Last());
-                SessionManager.SignOut();
-                Assert.Equal("False", listener.Events.Last());
-                application.UnregisterApp(id);
-                int count = listener.Events.Count;
-                _tray.SignIn("alice", "alice123");
-                Assert.Equal(count, listener.Events.Count);
-            }
-            finally
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true
+            };
+            SessionManager.SignOut();
+            using (Process watch = Process.Start(info))
             {
-                application.UnregisterApp(id);
-                SessionManager.SignOut();
+                Func<string> next = () =>
+                {
+                    var line = watch.StandardOutput.ReadLineAsync();
+                    Assert.True(line.Wait(20000), "the watcher printed nothing");
+                    return line.Result;
+                };
+                try
+                {
+                    Assert.Equal("watching sign-in; press Enter to stop", next());
+                    using (Secret secret = Secret.FromString("alice123"))
+                        SessionManager.SignIn("alice", secret);
+                    Assert.Equal("signed in: alice@example.org", next());
+                    SessionManager.SignOut();
+                    Assert.Equal("signed out", next());
+                    watch.StandardInput.WriteLine();
+                    Assert.True(watch.WaitForExit(20000));
+                    Assert.Equal(0, watch.ExitCode);
+                    _tray.SignIn("alice", "alice123");
+                    Assert.True(SessionManager.IsUserSignedIn);
+                }
+                finally
+                {
+                    if (!watch.HasExited)
+                        watch.Kill();
+                    SessionManager.SignOut();
+                }
             }
         }
     }
