@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
+using Obrabex.Sdx.ControlsLibrary.SharedUI;
 
 namespace Obrabex.Sdx.Controls
 {
@@ -44,12 +45,13 @@ namespace Obrabex.Sdx.Controls
         private Point _lastMouse;
         private Form _toolTipForm;
 
+        /// <summary>In the order of TaskBar.BARPOS, which Position casts.</summary>
         public enum TaskBarPosition
         {
-            Bottom,
-            Left,
             Right,
-            Top
+            Bottom,
+            Top,
+            Left
         }
 
         public SdxNotifyIcon(IContainer container)
@@ -166,23 +168,7 @@ namespace Obrabex.Sdx.Controls
         /// </summary>
         public TaskBarPosition Position
         {
-            get
-            {
-                Rectangle wa = Screen.WorkingArea, b = Screen.Bounds;
-                if (wa.Top > b.Top)
-                {
-                    return TaskBarPosition.Top;
-                }
-                if (wa.Left > b.Left)
-                {
-                    return TaskBarPosition.Left;
-                }
-                if (wa.Right < b.Right)
-                {
-                    return TaskBarPosition.Right;
-                }
-                return TaskBarPosition.Bottom;
-            }
+            get { return (TaskBarPosition)TaskBar.GetTaskBarPosition(Screen); }
         }
 
         /// <summary>

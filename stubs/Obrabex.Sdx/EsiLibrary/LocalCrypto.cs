@@ -1,4 +1,4 @@
-// Stand-in helper (no maker's type): authenticated encryption of the user cache's files (AES-256-CBC + HMAC-SHA256).
+// Stand-in helper (no maker's type): authenticated encryption of the user cache's files and the service's entropy blobs (AES-256-CBC + HMAC-SHA256).
 using System;
 using System.IO;
 using System.Security.Cryptography;

@@ -112,13 +112,6 @@ namespace Obrabex.Sdx.ClientServer.CSLib
             return list;
         }
 
-        public static UserAccountInfo FindAccountByPrincipal(string principalName)
-        {
-            var account = LoadAccounts().FirstOrDefault(a =>
-                string.Equals(a.Info.UserPrincipalName, principalName, StringComparison.OrdinalIgnoreCase));
-            return account == null ? null : account.Info;
-        }
-
         /// <summary>
         /// The account whose file name or user id is userName (case-insensitive), or null.
         /// </summary>

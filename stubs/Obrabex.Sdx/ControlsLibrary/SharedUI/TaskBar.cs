@@ -15,12 +15,17 @@ namespace Obrabex.Sdx.ControlsLibrary.SharedUI
         }
 
         /// <summary>
-        /// The edge of the primary screen where its working area is smaller than its bounds;
+        /// The edge of the screen (the primary one unless named) where its working area is smaller than its bounds;
         /// Bottom when they are equal.
         /// </summary>
         public static BARPOS GetTaskBarPosition()
         {
-            Rectangle wa = Screen.PrimaryScreen.WorkingArea, b = Screen.PrimaryScreen.Bounds;
+            return GetTaskBarPosition(Screen.PrimaryScreen);
+        }
+
+        internal static BARPOS GetTaskBarPosition(Screen screen)
+        {
+            Rectangle wa = screen.WorkingArea, b = screen.Bounds;
             if (wa.Top > b.Top)
             {
                 return BARPOS.Top;

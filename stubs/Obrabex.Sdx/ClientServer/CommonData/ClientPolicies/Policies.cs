@@ -1,4 +1,4 @@
-// Stand-in for the maker's ClientPolicies ClassificationPolicy, SecurityLabel and EventFormatStringsPolicy: security labels and notice texts of the service.
+// Stand-in for the maker's ClientPolicies ClassificationPolicy, SecurityLabel and EventFormatStringsPolicy: security labels of the service; the service sends no notice texts.
 using System;
 using System.Collections.Generic;
 
@@ -30,14 +30,8 @@ namespace Obrabex.Sdx.ClientServer.CommonData.ClientPolicies
         public bool ShowInEmailClient { get; set; }
     }
 
-    /// <summary>
-    /// Format strings for package events ({0} the package label, {1} the reason of a failure).
-    /// </summary>
     [Serializable]
     public class EventFormatStringsPolicy : Policy
     {
-        public string PackageUploaded { get; set; }
-        public string PackageRegistered { get; set; }
-        public string PackageFailed { get; set; }
     }
 }
