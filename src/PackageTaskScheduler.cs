@@ -137,13 +137,13 @@ namespace Obrabex.SystemTray
                 foreach (var task in tasks)
                 {
                     bool needStart = false;
-                    // A task never attempted, or a paused one, is due at once; any other task
-                    // waits for its retry interval.
-                    if (task.Info.LastAttemptUtc == null)
+                    // A paused task waits for StartTask; a task never attempted is due at once;
+                    // any other task waits for its retry interval.
+                    if (task.Info.Status.SubCode == StatusSubCode.Paused)
                     {
-                        needStart = true;
+                        needStart = false;
                     }
-                    else if (task.Info.Status.SubCode == StatusSubCode.Paused)
+                    else if (task.Info.LastAttemptUtc == null)
                     {
                         needStart = true;
                     }

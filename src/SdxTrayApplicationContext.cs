@@ -118,7 +118,7 @@ namespace Obrabex.SystemTray
 
         public void ShowLoginModal(string userid, IWin32Window parent)
         {
-            _loginForm.ShowModal(parent);
+            _loginForm.ShowModal(userid, parent);
         }
 
         public void ShowLoginScreen(string userId, IWin32Window parent)
@@ -277,7 +277,7 @@ namespace Obrabex.SystemTray
     class LoginFormInstance : SingleInstanceForm<Sdx.Controls.SharedUI.LoginForm>
     {
         /// <summary>
-        /// Stored before Show and read later in OnCreated on the UI thread. It is applied only when
+        /// Stored before Show or ShowModal and read later in OnCreated on the UI thread. It is applied only when
         /// a new form is created; an already open form keeps its user id.
         /// </summary>
         string _userId;
@@ -285,6 +285,11 @@ namespace Obrabex.SystemTray
         {
             _userId = userId;
             Show(parent);
+        }
+        public void ShowModal(string userId, IWin32Window parent)
+        {
+            _userId = userId;
+            ShowModal(parent);
         }
         protected override void OnCreated(SingleInstanceEventArgs<Sdx.Controls.SharedUI.LoginForm> args)
         {

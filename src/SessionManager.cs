@@ -482,11 +482,11 @@ namespace Obrabex.SystemTray
 		{
 			string	text;
 
-			// The offline notice omits the server name. The online notice strips HTML from the
+			// The offline notice omits the server name. Both notices strip HTML from the
 			// display name.
 			if (Current.ConnectionType == ConnectionType.Offline)
 				text	= string.Format(Properties.Resources.loginOfflineMessage,
-										Current.UserAccountInformation.DisplayName,
+										CommonToolBox.StripHtmlTags(Current.UserAccountInformation.DisplayName),
 										Current.UserAccountInformation.UserPrincipalName);
 			else
 				text	= string.Format(Properties.Resources.loginSuccessMessage,

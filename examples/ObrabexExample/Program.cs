@@ -156,7 +156,7 @@ namespace Obrabex.Example
             package.SetDescription("Sent by the example");
             Console.WriteLine("prepare: " + package.PreparePackage(ApplicationType.Email, IntPtr.Zero) + " " + package.GetDemType() + " " + package.GetLastError());
             CreateResult created = package.CreatePackage(ApplicationType.Email, Path.GetFullPath(a[2]) + "\\", IntPtr.Zero);
-            Console.WriteLine("create: {0} {1}", created, package.GetContainerPath());
+            Console.WriteLine("create: {0} {1} {2}", created, package.GetContainerPath(), package.GetPackageId());
             if ((created & CreateResult.Created) != 0)
             {
                 Console.WriteLine("register: " + package.Register());

@@ -547,6 +547,7 @@ namespace Obrabex.SystemTray.Com
             var result = ComUiHelper.ShowDemWizard(Project, DEMApplication.Outlook, DemResolver, false, new SdxWindowWrapper(hwnd));
             _dem = Project.DemMechanism;
             _packagePath = Project.ContainerSettings.FileName;
+            _packageId = Project.Id;
 
             // This returns NoOperation whatever button closed the wizard.
             if (Project.DemMechanism != null && Project.DemMechanism.Type == DEMType.ExchangeRestrictedAccess)

@@ -133,12 +133,12 @@ namespace Obrabex.SystemTray.Forms
 
                         case SdxNotifyIcon.TaskBarPosition.Right:
                             menuLocation.X = screen.WorkingArea.Right - popup.Width - 2 /*align with the edge*/;
-                            menuLocation.Y = Screen.PrimaryScreen.WorkingArea.Top + sdxNotifyIcon.TaskBarSize.Height;
+                            menuLocation.Y = Control.MousePosition.Y - (popup.Height);
                             break;
 
                         case SdxNotifyIcon.TaskBarPosition.Top:
                             menuLocation.X = screen.WorkingArea.Right - popup.Width;
-                            menuLocation.Y = Control.MousePosition.Y - (popup.Height);
+                            menuLocation.Y = Screen.PrimaryScreen.WorkingArea.Top + sdxNotifyIcon.TaskBarSize.Height;
                             break;
                     }
 

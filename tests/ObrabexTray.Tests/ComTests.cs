@@ -111,9 +111,9 @@ namespace Obrabex.SystemTray.Tests
             Assert.Equal(CreateResult.Created, Await(create));
             string path = package.GetContainerPath(), text = package.GetPlainTextHeaderText();
             Assert.True(File.Exists(path));
-            Assert.Contains(" to bob@example.org.\nFor Bob\nPackage id: ", text);
+            string id = package.GetPackageId();
+            Assert.Contains(" to bob@example.org.\nFor Bob\nPackage id: " + id, text);
             Assert.Equal("archive@example.org", package.GetBccRecipientList());
-            string id = text.Substring(text.LastIndexOf(' ') + 1);
             Assert.True(package.Register());
             Assert.True(TrayFixture.WaitFor(() => File.Exists(Path.Combine(_tray.Service, "media", id + ".xml"))));
             Assert.True(new SwitchCreator().IsPackageOwner(path));

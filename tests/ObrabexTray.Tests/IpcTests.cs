@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Obrabex.Common.Crypto;
 using Obrabex.Sdx.Common;
 using Obrabex.Sdx.Controls.SharedUI;
@@ -66,10 +67,13 @@ namespace Obrabex.SystemTray.Tests
                     gone.WaitForExit();
                     session.DisableSignout(gone.Id);
                 }
-                session.ForceLogin(false, IntPtr.Zero);
-                Assert.False(session.IsUserSignedIn());
+                var blocked = System.Threading.Tasks.Task.Run(() => session.ForceLogin("bob", true, IntPtr.Zero));
                 var form = _tray.FindForm<LoginForm>();
+                Assert.False(session.IsUserSignedIn());
+                Assert.Equal("bob", _tray.OnUi(() => TrayFixture.AllControls(form).First(c => c.Name == "UserId").Text));
+                Assert.False(blocked.IsCompleted);
                 _tray.OnUi(() => { form.Close(); return 0; });
+                Assert.True(blocked.Wait(20000));
             }
             finally
             {

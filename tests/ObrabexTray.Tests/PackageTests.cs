@@ -82,10 +82,14 @@ namespace Obrabex.SystemTray.Tests
         public void AFailedUploadIsRetriedOnTheNextInterval()
         {
             string uploads = Path.Combine(_tray.Service, "uploads");
-            PackageTask task = NewTask("retry", 300000);
+            PackageTask task = NewTask("retry", 300000), stopped = NewTask("stopped", 300000);
             Directory.Move(uploads, uploads + "~");
             try
             {
+                Scheduler.Add(stopped);
+                Assert.True(TrayFixture.WaitFor(() => stopped.AttemptNo == 1 && stopped.Status.SubCode == StatusSubCode.Failed), stopped.AttemptNo + " " + stopped.Status);
+                // Stopped while it waits for its retry, it waits for StartTask instead.
+                new ClientServices().ServiceConnection.StopTask(stopped.Id);
                 Scheduler.Add(task);
                 Assert.True(TrayFixture.WaitFor(() => task.AttemptNo == 1 && task.Status.SubCode == StatusSubCode.Failed), task.AttemptNo + " " + task.Status);
                 Assert.True(Scheduler.HasFailedTasks);
@@ -96,6 +100,9 @@ namespace Obrabex.SystemTray.Tests
             }
             Assert.True(TrayFixture.WaitFor(() => Done(task), 15000), "not retried: " + task.Status);
             Assert.False(Scheduler.HasFailedTasks);
+            Assert.True(stopped.Status.SubCode == StatusSubCode.Paused && stopped.AttemptNo == 1, "a stopped task ran: " + stopped.Status);
+            new ClientServices().ServiceConnection.StartTask(stopped.Id);
+            Assert.True(TrayFixture.WaitFor(() => Done(stopped), 15000), "not started again: " + stopped.Status);
         }
 
         [Fact]

@@ -80,6 +80,19 @@ namespace Obrabex.SystemTray.Tests
                 Assert.Equal(ConnectionType.Offline, SessionManager.Current.ConnectionType);
                 Assert.Equal("alice@example.org", SessionManager.Current.UserAccountInformation.UserPrincipalName);
                 Assert.True(TrayFixture.WaitFor(() => Texts(tip).Contains("Offline mode")), Texts(tip));
+                string notice = null;
+                Assert.True(TrayFixture.WaitFor(() => (notice = _tray.OnUi(() =>
+                {
+                    // Notices still queued from earlier sign-ins are closed to bring this one on.
+                    foreach (PopupForm f in Application.OpenForms.OfType<PopupForm>().Where(f => f.Visible).ToList())
+                    {
+                        if (f.Message.Contains("offline"))
+                            return f.Message;
+                        f.Close();
+                    }
+                    return null;
+                })) != null, 30000), "no offline notice");
+                Assert.StartsWith("Alice Example (alice@example.org) is signed in offline.", notice);
 
                 Directory.Move(away, _tray.Service);
                 Assert.True(TrayFixture.WaitFor(() => SessionManager.Current.ConnectionType == ConnectionType.Direct, 15000));
