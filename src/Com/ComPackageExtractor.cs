@@ -50,7 +50,8 @@ namespace Obrabex.SystemTray.Com {
             try {
                 var opener = ComUiHelper.GetContainerOpener();
                 opener.OpenContainer(packagePath, new SdxWindowWrapper(_parentHwnd));
-                // Replaces any earlier reader. A null reader is reported as Cancelled.
+                // Closes and replaces any earlier reader. A null reader is reported as Cancelled.
+                Close();
                 _reader = opener.Reader;
                 _mai = opener.MediaAccessInfo;
                 _packageLabel = opener.PackageLabel;
@@ -87,7 +88,7 @@ namespace Obrabex.SystemTray.Com {
 
         public void ViewPackage(string packagePath, bool deleteOnClose) {
             string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sdxcreator.exe");
-            Process.Start(path, packagePath);
+            Process.Start(path, "\"" + packagePath + "\"");
         }
 
         public void Close() {
@@ -161,7 +162,7 @@ namespace Obrabex.SystemTray.Com {
 
 
         ~ComPackageExtractor() {
-            Dispose(true);
+            Dispose(false);
         }
 
 

@@ -432,6 +432,7 @@ namespace Obrabex.SystemTray.Com
 
             _packageId = Project.Id;
             _packagePath = Project.ContainerSettings.FileName;
+            _dem = Project.DemMechanism;
 
             // Local state is rebuilt from the loaded project. Add throws if two loaded recipients
             // share a filter.
@@ -486,6 +487,7 @@ namespace Obrabex.SystemTray.Com
             owner.AssignHandle(parent);
             if (SessionManager.IsUserSignedIn)
             {
+                owner.ReleaseHandle();
                 return true;
             }
 
@@ -497,6 +499,7 @@ namespace Obrabex.SystemTray.Com
                 new[] {new TaskDialogButton(101, "Sign in now"), new TaskDialogButton(102, "Cancel")},
                 null,
                 true, true, owner);
+            owner.ReleaseHandle();
 
             // 101 is the "Sign in now" button. Sign-in is checked again afterwards because the
             // login can still be abandoned.

@@ -121,6 +121,8 @@ namespace Obrabex.SystemTray.Tests
             loaded.OpenPackage(id);
             Assert.Equal(id, loaded.GetPackageId());
             Assert.Equal("For Bob", loaded.GetDescription());
+            Assert.Equal("Email", loaded.GetDemType());
+            Assert.Contains("Package id: " + id, loaded.GetPlainTextHeaderText());
 
             _tray.SignIn("bob", "bob123");
             Assert.False(new SwitchCreator().IsPackageOwner(path));
@@ -135,6 +137,9 @@ namespace Obrabex.SystemTray.Tests
             Assert.True(extractor.ExtractPackage(Path.Combine(_dir, "out")));
             extractor.Close();
             Assert.Equal("quarterly numbers", File.ReadAllText(Path.Combine(_dir, "out", "numbers.txt")));
+            string spaced = Path.Combine(_dir, "for bob.switch");
+            extractor.ViewPackage(spaced, false);
+            Assert.True(TrayFixture.WaitFor(() => _tray.CreatorLog().Contains("sdxcreator: \"" + spaced + "\"")));
         }
 
         [Fact]

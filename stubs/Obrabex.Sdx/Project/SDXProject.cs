@@ -36,7 +36,11 @@ namespace Obrabex.Sdx.Project
         public ContainerSettings ContainerSettings { get; }
 
         /// <summary>The data exchange mechanism chosen for the package; null until one is chosen.</summary>
-        public DataExchangeMechanism DemMechanism { get; set; }
+        public DataExchangeMechanism DemMechanism
+        {
+            get { return _info.Properties.DemMechanism; }
+            set { _info.Properties.DemMechanism = value; }
+        }
 
         public MediaInfo MediaInfo
         {
@@ -104,7 +108,7 @@ namespace Obrabex.Sdx.Project
         }
 
         /// <summary>
-        /// Takes over a registered media record: id, label, description, recipients, tags, dates and labels.
+        /// Takes over a registered media record: id, label, description, recipients, tags, dates, labels and mechanism.
         /// The package file is the record's download location when that is a local path.
         /// </summary>
         public void Load(MediaInfo info)

@@ -163,6 +163,7 @@ namespace Obrabex.Sdx.ClientServer.CSLib.cp.v1
         public string OwnerDisplayName { get; set; }
         public string OwnerPrincipalName { get; set; }
         public DateTime CreatedUtc { get; set; }
+        public DataExchangeMechanism DemMechanism { get; set; }
     }
 
     /// <summary>
