@@ -46,6 +46,7 @@ namespace Obrabex.SystemTray {
                     f.StartPosition = FormStartPosition.CenterScreen;
                     f.ShowDemSelectionOnly = showDemSelectionOnly;
                     res = f.ShowDialog(parent);
+                    f.Dispose();
                 } catch(Exception e1) {
                     error = e1;
                 } finally {
@@ -212,8 +213,8 @@ namespace Obrabex.SystemTray {
             // logout user first
             if (SessionManager.IsSignoutEnabled) {
                 SessionManager.SignOut();
-                SdxTrayApplicationContext.Current.ShowLoginModal(userId, parent);
             }
+            SdxTrayApplicationContext.Current.ShowLoginModal(userId, parent);
         }
         
         // dispatch and wait for response

@@ -383,7 +383,7 @@ namespace Obrabex.SystemTray
 				Info.MediaInfo.Properties.DownloadUrl = TemplateExpander.GetDownloadUrl(location);
 				// Convert upload url to something more useful.
 				Info.MediaInfo.Contents.UploadUrl = UploadTemplateExpander.CombineUrl(location.Server.UriString,
-					TemplateExpander.ExpandTemplate(location.PackageFilenameTemplate, true));
+					Info.Filenames.Filename);
 			}
 			catch (System.Net.WebException ex)
 			{
@@ -527,6 +527,7 @@ namespace Obrabex.SystemTray
 				}, null);
 
 			evt.WaitOne();
+			evt.Close();
 
 			// Still null when the user cancelled the dialog.
 			return creds;

@@ -87,7 +87,7 @@ namespace Obrabex.SystemTray
         public void ForceRetry()
         {
             foreach (
-                var t in _tasks.FindAll(
+                var t in Array.FindAll(GetTasks(),
                     x => x.Info.Status.SubCode == StatusSubCode.Failed))
             {
                 t.Reset();
@@ -210,7 +210,10 @@ namespace Obrabex.SystemTray
             }
             foreach (var task in executed)
             {
-                _tasks.Remove(task);
+                lock (_lock)
+                {
+                    _tasks.Remove(task);
+                }
                 SessionManager.Current.UsersCache.Tasks.Remove(task.Info);
                 if (task.Info.UploadInfo != null)
                 {
@@ -340,7 +343,7 @@ namespace Obrabex.SystemTray
         public void InterruptAll()
         {
 
-            foreach (var task in _tasks)
+            foreach (var task in GetTasks())
             {
                 if (task.IsRunning)
                 {
@@ -352,7 +355,7 @@ namespace Obrabex.SystemTray
         public void PauseAll()
         {
 
-            foreach (var task in _tasks)
+            foreach (var task in GetTasks())
             {
                 if (task.IsRunning)
                 {
@@ -400,7 +403,7 @@ namespace Obrabex.SystemTray
 
         private PackageProcessingTask FindTask(Guid id)
         {
-            PackageProcessingTask t = _tasks.Find(o => o.Info.Id.Equals(id));
+            PackageProcessingTask t = Array.Find(GetTasks(), o => o.Info.Id.Equals(id));
             if (t == null)
             {
                 // Ids already purged by RemoveCompleted also end up here.

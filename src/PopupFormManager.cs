@@ -194,9 +194,9 @@ namespace Obrabex.SystemTray
             {
                 _asyncOperations.Post(o =>
                                           {
-                                              _form.Location = new Point(_form.Location.X, y);
+                                              _form.Location = new Point(_form.Location.X, (int)o);
                                               _rcForm = new Rectangle(_form.Location, _form.Size);
-                                          }, null);
+                                          }, y);
                 Thread.Sleep(POPUPDELAY);
             }
         }
@@ -209,9 +209,9 @@ namespace Obrabex.SystemTray
            {
                _asyncOperations.Post(o =>
                {
-                   _form.Location = new Point(_form.Location.X, y);
+                   _form.Location = new Point(_form.Location.X, (int)o);
                    _rcForm = new Rectangle(_form.Location, _form.Size);
-               }, null);
+               }, y);
                Thread.Sleep(POPUPDELAY);
            }
         }
@@ -224,9 +224,9 @@ namespace Obrabex.SystemTray
             {
                 _asyncOperations.Post(o =>
                     {
-                        _form.Location = new Point(x, _form.Location.Y);
+                        _form.Location = new Point((int)o, _form.Location.Y);
                         _rcForm = new Rectangle(_form.Location, _form.Size);
-                    }, null);
+                    }, x);
                 Thread.Sleep(POPUPDELAY);
             }
         }
@@ -280,7 +280,7 @@ namespace Obrabex.SystemTray
                 }
                 else
                 {
-                    _asyncOperations.Post(o => _form.Opacity = d, null);
+                    _asyncOperations.Post(o => _form.Opacity = (double)o, d);
                     Thread.Sleep(50);
                 }
             }

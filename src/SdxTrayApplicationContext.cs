@@ -248,6 +248,7 @@ namespace Obrabex.SystemTray
                 }
             }, null);
             windowClosed.WaitOne();
+            windowClosed.Close();
         }
 
         /// <summary>

@@ -8,11 +8,7 @@ namespace Obrabex.SystemTray
 
 		public SessionChangeEventArgs(bool signedIn)
         {
-			// The value comes from SessionManager.IsUserSignedIn at construction time.
-			if (SessionManager.IsUserSignedIn == false)
-				IsUserSignedIn	= false;
-			else
-				IsUserSignedIn	= true;
+			IsUserSignedIn	= signedIn;
         }
     }
 }

@@ -71,9 +71,15 @@ namespace Obrabex.SystemTray
 			if (taken == 0)
 			{
 				Trace.WriteLine("[SessionManager::ReconnectTimer]");
-				CheckCurrentSessionConnectionState();
-				// Released so later ticks and network events can check again.
-				ReconnectSpinLock	= 0;
+				try
+				{
+					CheckCurrentSessionConnectionState();
+				}
+				finally
+				{
+					// Released, even after an error, so later ticks and network events can check again.
+					ReconnectSpinLock	= 0;
+				}
 			}
 		}
 
@@ -276,6 +282,7 @@ namespace Obrabex.SystemTray
 				{
 					Trace.WriteLine("[SessionManager::SignIn] Failed to connect");
 					Trace.WriteLine(e.ToString());
+					CloseSession();
 					throw;
 				}
 				finally
@@ -437,7 +444,7 @@ namespace Obrabex.SystemTray
 					// Once back online, queued transfers retry immediately instead of waiting for
 					// their interval.
 					Scheduler.ForceRetry();
-					OnSessionChanged(new SessionChangeEventArgs(false));
+					OnSessionChanged(new SessionChangeEventArgs(true));
 				}
 			}
 		}

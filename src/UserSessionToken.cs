@@ -61,7 +61,7 @@ namespace Obrabex.SystemTray
         /// <summary>
         /// Allow un-managed resources to be disposed
         /// </summary>
-        ~UserSessionToken() { Dispose(true); }
+        ~UserSessionToken() { Dispose(false); }
 
         /// <summary>
         /// Get or set the password used to perform the authentication

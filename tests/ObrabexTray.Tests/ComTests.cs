@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -79,15 +80,24 @@ namespace Obrabex.SystemTray.Tests
         public void SignInFromTheAddInAsksThenShowsTheLoginForm()
         {
             var creator = new SwitchCreator();
-            Task<string> prompt = _tray.Click("Sign in now");
-            Task<bool> signIn = Task.Run(() => creator.SignInUser(null, IntPtr.Zero, false));
-            Assert.Equal("Login Required", prompt.Result);
-            LoginForm form = _tray.FindForm<LoginForm>();
-            _tray.OnUi(() => form.Controls.Find("UserId", true)[0].Text = "bob");
-            _tray.OnUi(() => form.Controls.Find("Password", true)[0].Text = "bob123");
-            Assert.Equal("Sign in to Obrabex Switch", _tray.Click("OK").Result);
-            Assert.True(signIn.Wait(20000) && signIn.Result);
-            Assert.Equal("bob@example.org", creator.GetSwitchUserId());
+            // A program that holds sign-out off does not keep a signed-out user from signing in.
+            SessionManager.DisableSignOut(Process.GetCurrentProcess().Id);
+            try
+            {
+                Task<string> prompt = _tray.Click("Sign in now");
+                Task<bool> signIn = Task.Run(() => creator.SignInUser(null, IntPtr.Zero, false));
+                Assert.Equal("Login Required", prompt.Result);
+                LoginForm form = _tray.FindForm<LoginForm>();
+                _tray.OnUi(() => form.Controls.Find("UserId", true)[0].Text = "bob");
+                _tray.OnUi(() => form.Controls.Find("Password", true)[0].Text = "bob123");
+                Assert.Equal("Sign in to Obrabex Switch", _tray.Click("OK").Result);
+                Assert.True(signIn.Wait(20000) && signIn.Result);
+                Assert.Equal("bob@example.org", creator.GetSwitchUserId());
+            }
+            finally
+            {
+                SessionManager.EnableSignout(Process.GetCurrentProcess().Id);
+            }
         }
 
         [Fact]

@@ -76,6 +76,13 @@ namespace Obrabex.SystemTray.Tests
             MediaInfo media = SessionManager.Current.FindMedia(task.MediaInfo.Id, MediaInfoComponents.ProtectedMedia);
             Assert.Equal(new Uri(Uploaded(task)).AbsoluteUri, media.Properties.DownloadUrl);
             Assert.Equal(1048576, media.Contents.UploadPartSize);
+
+            // Without a file name template the package keeps its own name, in the upload URL too.
+            PackageTask plain = NewTask("plain", 1000);
+            plain.UploadInfo.Location = new UploadLocation { Server = plain.UploadInfo.Location.Server };
+            Scheduler.Add(plain);
+            Assert.True(TrayFixture.WaitFor(() => Done(plain), 30000), "not uploaded and registered: " + plain.Status);
+            Assert.Equal("uploads/plain.bin", SessionManager.Current.FindMedia(plain.MediaInfo.Id, MediaInfoComponents.ProtectedMedia).Contents.UploadUrl);
         }
 
         [Fact]
