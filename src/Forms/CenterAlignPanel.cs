@@ -47,9 +47,9 @@ namespace Obrabex.SystemTray.Forms
         }
 
         /// <summary>
-        /// Example: with client width 300 and children totalling 100 including margins, x starts at
-        /// 150 - 50 = 100. If the row is not narrower than the client area, it starts at the left
-        /// edge.
+        /// Example: with client width 300 and visible children totalling 100 including margins, x
+        /// starts at 150 - 50 = 100 past the client's left edge. If the row is not narrower than the
+        /// client area, it starts at the left edge.
         /// </summary>
         public override bool Layout(object container, LayoutEventArgs layoutEventArgs)
         {
@@ -60,6 +60,10 @@ namespace Obrabex.SystemTray.Forms
             Size t = Size.Empty;
             foreach (Control c in l.Controls)
             {
+                if (!c.Visible)
+                {
+                    continue;
+                }
                 if (c.AutoSize)
                 {
                     c.Size = c.GetPreferredSize(Size.Empty);
@@ -71,7 +75,7 @@ namespace Obrabex.SystemTray.Forms
 
             if (t.Width < client.Width)
             {
-                x = client.Width / 2 - t.Width / 2;
+                x = client.X + client.Width / 2 - t.Width / 2;
             }
 
             int y = client.Y;
@@ -85,7 +89,7 @@ namespace Obrabex.SystemTray.Forms
                 int i = y;
                 if (l.VerticalAligment == VerticalAlignment.Middle)
                 {
-                    i = (client.Height / 2) - ((c.Height + c.Margin.Top) / 2);
+                    i = client.Y + (client.Height / 2) - ((c.Height + c.Margin.Top) / 2);
                 }
 
                 c.Location = new Point(x, i);

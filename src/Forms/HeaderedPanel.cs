@@ -49,6 +49,7 @@ namespace Obrabex.SystemTray.Forms
                         // The text is drawn inside the header rectangle, left-aligned and
                         // vertically centred, and clipped to the header height.
                         g.DrawString(HeaderText, this.Font, textBrush, headerRect, sf);
+                        sf.Dispose();
                     }
                 }
                 DrawEffect(g);
@@ -99,18 +100,18 @@ namespace Obrabex.SystemTray.Forms
             }
             set
             {
-                // Only the repaint is triggered here. Children are not laid out again, so
-                // DisplayRectangle takes the new height at the next layout.
+                // Children are laid out again, so DisplayRectangle takes the new height at once.
                 if (_headerHeight != value)
                 {
                     _headerHeight = value;
                     this.Invalidate();
+                    this.PerformLayout();
                 }
             }
         }
 
         [Category("Data")]
-        [DefaultValue("Sets the text to display in the header section")]
+        [Description("Sets the text to display in the header section")]
         public string HeaderText
         {
             get

@@ -379,7 +379,7 @@ namespace Obrabex.SystemTray.Forms
                     {
                         UpdateToolTipText("Signed in as " + SessionManager.Current.UserAccountInformation.UserPrincipalName);
                         sdxNotifyIcon.Image = Resources.SignedIn;
-                        sdxNotifyIcon.OverlayImage = SessionManager.Scheduler.HasPendingTasks ? Resources.warning_overlay : null;
+                        sdxNotifyIcon.OverlayImage = SessionManager.Scheduler.HasFailedTasks ? Resources.warning_overlay : null;
                     }
                     else
                     {

@@ -49,7 +49,10 @@ namespace Obrabex.SystemTray.Forms
         {
             // The region clips the window to the rounded shape. It is rebuilt on every resize
             // because AutoSize grows and shrinks the form as information items come and go.
-            Region = new Region(RoundedRectangle.Create(ClientRectangle, Radius));
+            Region old = Region;
+            using (var path = RoundedRectangle.Create(ClientRectangle, Radius))
+                Region = new Region(path);
+            old?.Dispose();
             base.OnSizeChanged(e);
         }
 
@@ -64,7 +67,7 @@ namespace Obrabex.SystemTray.Forms
         {
             using (var path = RoundedRectangle.Create(ClientRectangle, Radius))
             {
-                using (var brush = new LinearGradientBrush(e.ClipRectangle, Color.White, Color.FromArgb(230, 230, 230), 90))
+                using (var brush = new LinearGradientBrush(ClientRectangle, Color.White, Color.FromArgb(230, 230, 230), 90))
                 {
                     //  Fill the background with a linear gradient
                     e.Graphics.FillPath(brush, path);
@@ -73,7 +76,7 @@ namespace Obrabex.SystemTray.Forms
 
             {
                 //  Draw a border around the exterior
-                var tmp = e.ClipRectangle;
+                var tmp = ClientRectangle;
                 // The pen's right and bottom strokes land one pixel past the rectangle, so the
                 // rectangle shrinks by one to keep them visible; a width of 311 puts the right
                 // edge at x = 310.
@@ -155,6 +158,8 @@ namespace Obrabex.SystemTray.Forms
 
         public void ClearInfoItems()
         {
+            for (int i = InfoFlowLayout.Controls.Count - 1; i >= 0; i--)
+                InfoFlowLayout.Controls[i].Dispose();
             InfoFlowLayout.Controls.Clear();
         }
 

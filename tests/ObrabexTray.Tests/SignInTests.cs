@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -98,6 +99,18 @@ namespace Obrabex.SystemTray.Tests
                 Assert.True(TrayFixture.WaitFor(() => SessionManager.Current.ConnectionType == ConnectionType.Direct, 15000));
                 Assert.True(TrayFixture.WaitFor(() => !Texts(tip).Contains("Offline mode")), Texts(tip));
                 Assert.Contains("You are signed in as alice@example.org", Texts(tip));
+                // The outline runs round the tooltip only, not round each label painted over it.
+                Assert.True(TrayFixture.WaitFor(() => _tray.OnUi(() =>
+                {
+                    tip.Refresh();
+                    Rectangle label = tip.SubTextLinkLabel.RectangleToScreen(tip.SubTextLinkLabel.ClientRectangle);
+                    using (var row = new Bitmap(label.Width, 1))
+                    {
+                        using (Graphics g = Graphics.FromImage(row))
+                            g.CopyFromScreen(label.Location, Point.Empty, row.Size);
+                        return Enumerable.Range(8, label.Width - 16).All(x => row.GetPixel(x, 0).R > 200);
+                    }
+                })), "an outline round the label");
             }
             finally
             {
