@@ -8,7 +8,10 @@ namespace Obrabex.SystemTray
 
 		public SessionChangeEventArgs(bool signedIn)
         {
-			IsUserSignedIn	= signedIn;
+			if (signedIn == false)
+				IsUserSignedIn	= false;
+			else
+				IsUserSignedIn	= true;
         }
     }
 }
