@@ -194,7 +194,7 @@ namespace Obrabex.SystemTray {
                 d.Buttons.Add(new TaskDialogButton(SignInNowButtonId, "Sign in now"));
                 d.Buttons.Add(new TaskDialogButton(SignInLaterButtonId, anonymousSend ? "Disable Switch for this message" : "Sign in to Switch later"));
                 d.FormStartPosition = FormStartPosition.CenterScreen;
-                d.UseCommmandLinks = true;
+                d.UseCommandLinks = true;
                 d.ShowInTaskbar = true;
                 
                 res = d.ShowDialog(parent);

@@ -549,7 +549,7 @@ namespace Obrabex.SystemTray
 			taskDialog.Buttons.Add(new TaskDialogButton(signInButtonId, "Sign in now"));
 			taskDialog.Buttons.Add(new TaskDialogButton(cancelButtonId, "Cancel"));
 			taskDialog.ShowInTaskbar = true;
-			taskDialog.UseCommmandLinks = true;
+			taskDialog.UseCommandLinks = true;
 			taskDialog.FormStartPosition = System.Windows.Forms.FormStartPosition.CenterScreen  ;
 			taskDialog.ShowDialog();
 

@@ -13,7 +13,7 @@ namespace Obrabex.SystemTray
         /// <summary>
         /// Session id and account details are fixed for the life of the token.
         /// </summary>
-        private readonly Guid _sessonId;
+        private readonly Guid _sessionId;
         private readonly UserAccountInfo _accountInfo;
         [NonSerialized]
         private Secret _password;
@@ -28,7 +28,7 @@ namespace Obrabex.SystemTray
         public UserSessionToken( UserAccountInfo info, Guid sessionId)
         {
             // This constructor leaves _password null, and Dispose then skips it.
-            _sessonId = sessionId;
+            _sessionId = sessionId;
             _accountInfo = info;
         }
         /// <summary>
@@ -47,7 +47,7 @@ namespace Obrabex.SystemTray
         /// <summary>
         /// Get the session ID used to get the account
         /// </summary>
-        public Guid ID { get { return _sessonId; } }
+        public Guid ID { get { return _sessionId; } }
 
         /// <summary>
         /// Get the account details

@@ -15,31 +15,31 @@ namespace Obrabex.SystemTray.Forms
         {
             get
             {
-                return new CenterAlignPanelHorizontialLayoutEngine();
+                return new CenterAlignPanelHorizontalLayoutEngine();
             }
         }
 
-        private VerticalAlignment _verticalAligment;
+        private VerticalAlignment _verticalAlignment;
         [System.ComponentModel.Category("Appearance")]
-        public VerticalAlignment VerticalAligment 
+        public VerticalAlignment VerticalAlignment 
         {
             get
             { 
-                return _verticalAligment;
+                return _verticalAlignment;
             }
             set
             {
                 // Layout runs again only when the value actually changes.
-                if (_verticalAligment != value)
+                if (_verticalAlignment != value)
                 {
-                    _verticalAligment = value;
+                    _verticalAlignment = value;
                     PerformLayout();
                 }
             }
         }
     }
 
-    internal class CenterAlignPanelHorizontialLayoutEngine : LayoutEngine
+    internal class CenterAlignPanelHorizontalLayoutEngine : LayoutEngine
     {
         public override void InitLayout(object child, BoundsSpecified specified)
         {
@@ -87,7 +87,7 @@ namespace Obrabex.SystemTray.Forms
                 }
 
                 int i = y;
-                if (l.VerticalAligment == VerticalAlignment.Middle)
+                if (l.VerticalAlignment == VerticalAlignment.Middle)
                 {
                     i = client.Y + (client.Height / 2) - ((c.Height + c.Margin.Top) / 2);
                 }

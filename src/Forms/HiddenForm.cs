@@ -55,7 +55,7 @@ namespace Obrabex.SystemTray.Forms
             dlg.Buttons.Add(new TaskDialogButton((int)DialogResult.OK, "View contents now"));
             dlg.Buttons.Add(new TaskDialogButton((int)DialogResult.Cancel, "Close the window"));
             dlg.FormStartPosition = FormStartPosition.CenterScreen;
-            dlg.UseCommmandLinks = true;
+            dlg.UseCommandLinks = true;
             dlg.ShowDialog(this);
 
             if (dlg.TaskDialogResult == (int)DialogResult.OK)

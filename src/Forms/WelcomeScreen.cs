@@ -42,7 +42,7 @@ namespace Obrabex.SystemTray.Forms
             {
                 Dock = DockStyle.Bottom,
                 Height = 36,
-                VerticalAligment = VerticalAlignment.Middle
+                VerticalAlignment = VerticalAlignment.Middle
             };
             actions.Controls.Add(NewAction("Sign in", PopupCommandId.SignIn, (o, a) => SdxTrayApplicationContext.Current.ShowLoginScreen(null, this)));
             actions.Controls.Add(NewAction("Create account", PopupCommandId.CreateAccount, (o, a) => TrayMenuCommands.ProcessCommand(PopupCommandId.CreateAccount)));

@@ -38,7 +38,7 @@ namespace Obrabex.SystemTray.PopupMenu
                 Font = new Font("Arial", 9F, FontStyle.Bold)
             };
             _list = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false };
-            _bottom = new CenterAlignPanel { Dock = DockStyle.Bottom, Height = 26, VerticalAligment = VerticalAlignment.Middle };
+            _bottom = new CenterAlignPanel { Dock = DockStyle.Bottom, Height = 26, VerticalAlignment = VerticalAlignment.Middle };
             // The bottom row is added last so that it docks first and the list fills what is left.
             _frame.Controls.Add(_list);
             _frame.Controls.Add(_bottom);

@@ -19,7 +19,7 @@ namespace Obrabex.Sdx.ControlsLibrary.TaskDialog
                 var dlg = new SdxTaskDialog(icon, title, content)
                 {
                     Instruction = instruction,
-                    UseCommmandLinks = useCommandLinks,
+                    UseCommandLinks = useCommandLinks,
                     ShowInTaskbar = showInTaskbar
                 };
                 if (buttons != null)

@@ -74,7 +74,7 @@ namespace Obrabex.Sdx.ControlsLibrary.TaskDialog
         public string Content { get; set; }
         public string ExpandedInfo { get; set; }
         public FormStartPosition FormStartPosition { get; set; }
-        public bool UseCommmandLinks { get; set; }
+        public bool UseCommandLinks { get; set; }
         public bool ShowInTaskbar { get; set; }
         public List<TaskDialogButton> Buttons { get; private set; }
 
@@ -194,7 +194,7 @@ namespace Obrabex.Sdx.ControlsLibrary.TaskDialog
             List<TaskDialogButton> buttons = Buttons.Count > 0
                 ? Buttons
                 : new List<TaskDialogButton> { new TaskDialogButton((int)DialogResult.OK, "OK") };
-            y = UseCommmandLinks ? AddCommandLinks(form, buttons, textLeft, y, textWidth) : AddButtonRow(form, buttons, y);
+            y = UseCommandLinks ? AddCommandLinks(form, buttons, textLeft, y, textWidth) : AddButtonRow(form, buttons, y);
 
             form.ClientSize = new Size(DialogWidth, y + Gap);
             return form;
