@@ -66,14 +66,14 @@ namespace Obrabex.SystemTray
             // so the worker is made there too.
             _asyncOperation.Post(o =>
                 {
-                    var application = new PopupForm
+                    var popup = new PopupForm
                         {
                             PopupType = type,
                             Message = message
                         };
                     
                     // Display notification.
-                    ShowPopup(application);
+                    ShowPopup(popup);
                 }, null);
         }
 

@@ -73,13 +73,13 @@ namespace Obrabex.SystemTray
 			}
 		}
 
-		internal static void Remove(Guid Id)
+		internal static void Remove(Guid id)
 		{
 			lock (_lock)
 			{
-				if (_apps.ContainsKey(Id))
+				if (_apps.ContainsKey(id))
 				{
-					_apps.Remove(Id);
+					_apps.Remove(id);
 				}
 			}
 		}

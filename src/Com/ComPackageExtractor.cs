@@ -18,7 +18,7 @@ namespace Obrabex.SystemTray.Com {
     [ProgId("Obrabex.PackageExtractor")]
     [Guid(ComGuids.ComPackageExtractor)]
     public class ComPackageExtractor : MarshalByRefObject, IPackageExtractor, IDisposable {
-        MediaAccessInfo _mai;
+        MediaAccessInfo _mediaAccessInfo;
 
         string _error;
         string _packageLabel;
@@ -53,7 +53,7 @@ namespace Obrabex.SystemTray.Com {
                 // Closes and replaces any earlier reader. A null reader is reported as Cancelled.
                 Close();
                 _reader = opener.Reader;
-                _mai = opener.MediaAccessInfo;
+                _mediaAccessInfo = opener.MediaAccessInfo;
                 _packageLabel = opener.PackageLabel;
 
                 return _reader != null ? OpenPackageResult.Ok : OpenPackageResult.Cancelled;
@@ -102,8 +102,8 @@ namespace Obrabex.SystemTray.Com {
             // The first restriction whose id matches, ignoring case, decides the result. Only the
             // exact value "1" gives true. With no access info or no matching id the result is
             // false.
-            if (_mai != null && _mai.RestrictionList.Length > 0) {
-                foreach (Restriction r in _mai.RestrictionList) {
+            if (_mediaAccessInfo != null && _mediaAccessInfo.RestrictionList.Length > 0) {
+                foreach (Restriction r in _mediaAccessInfo.RestrictionList) {
                     if (r.Id.Equals(restriction, StringComparison.CurrentCultureIgnoreCase)) {
                         result = r.Value.Equals("1");
                         break;
@@ -123,19 +123,19 @@ namespace Obrabex.SystemTray.Com {
         }
 
         public string GetCreatedBy() {
-            if (_mai == null) {
+            if (_mediaAccessInfo == null) {
                 return String.Empty;
             }
 
-            return _mai.CreatorInfo.DisplayName;
+            return _mediaAccessInfo.CreatorInfo.DisplayName;
         }
 
         public string GetDescription() {
-            if (_mai == null) {
+            if (_mediaAccessInfo == null) {
                 return String.Empty;
             }
 
-            return _mai.Description;
+            return _mediaAccessInfo.Description;
         }
 
         public long GetFolderCount() {

@@ -98,14 +98,14 @@ namespace Obrabex.SystemTray.Com {
             if (SessionManager.IsUserSignedIn) {
                 // The Guid constructor throws on a null or malformed id before the service is
                 // asked.
-                var mediaIdCopy = new MediaId {
+                var id = new MediaId {
                     MediaGuid = new Guid(mediaId),
                     OrganizationId = new Guid(organisationId),
                     ServerName = serverName
                 };
 
                 // Ask the service if this is the case
-                var media = SessionManager.Current.ServiceConnection.FindMedia(mediaIdCopy, MediaInfoComponents.Header);
+                var media = SessionManager.Current.ServiceConnection.FindMedia(id, MediaInfoComponents.Header);
                 // If service knows about this package then must be owner
                 if (media != null) {
                     return true;

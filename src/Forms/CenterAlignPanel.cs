@@ -53,12 +53,12 @@ namespace Obrabex.SystemTray.Forms
         /// </summary>
         public override bool Layout(object container, LayoutEventArgs layoutEventArgs)
         {
-            CenterAlignPanel l = container as CenterAlignPanel;
+            CenterAlignPanel panel = container as CenterAlignPanel;
 
-            Rectangle client = l.DisplayRectangle;
+            Rectangle client = panel.DisplayRectangle;
 
-            Size t = Size.Empty;
-            foreach (Control c in l.Controls)
+            Size row = Size.Empty;
+            foreach (Control c in panel.Controls)
             {
                 if (!c.Visible)
                 {
@@ -68,31 +68,31 @@ namespace Obrabex.SystemTray.Forms
                 {
                     c.Size = c.GetPreferredSize(Size.Empty);
                 }
-                t.Width += (c.Width) + (c.Margin.Size.Width);
+                row.Width += c.Width + c.Margin.Size.Width;
             }
 
             int x = client.X;
 
-            if (t.Width < client.Width)
+            if (row.Width < client.Width)
             {
-                x = client.X + client.Width / 2 - t.Width / 2;
+                x = client.X + client.Width / 2 - row.Width / 2;
             }
 
             int y = client.Y;
-            foreach (Control c in l.Controls)
+            foreach (Control c in panel.Controls)
             {
                 if (!c.Visible)
                 {
                     continue;
                 }
 
-                int i = y;
-                if (l.VerticalAlignment == VerticalAlignment.Middle)
+                int top = y;
+                if (panel.VerticalAlignment == VerticalAlignment.Middle)
                 {
-                    i = client.Y + (client.Height / 2) - ((c.Height + c.Margin.Top) / 2);
+                    top = client.Y + (client.Height / 2) - ((c.Height + c.Margin.Top) / 2);
                 }
 
-                c.Location = new Point(x, i);
+                c.Location = new Point(x, top);
                 x += c.Width + c.Margin.Size.Width;
             }
             // Returning false tells the parent that its own layout does not need to run again.

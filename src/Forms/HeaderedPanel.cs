@@ -13,7 +13,7 @@ namespace Obrabex.SystemTray.Forms
     internal class HeaderedPanel : Panel
     {
         private Color _headerColor = Color.DarkBlue;
-        private Color _headerForColor = Color.White;
+        private Color _headerTextColor = Color.White;
         private int _headerHeight = 25;
         private string _headerText = "This is a test header";
 
@@ -131,11 +131,11 @@ namespace Obrabex.SystemTray.Forms
         {
             get
             {
-                return _headerForColor;
+                return _headerTextColor;
             }
             set
             {
-                _headerForColor = value;
+                _headerTextColor = value;
                 this.Invalidate();
             }
         }

@@ -76,14 +76,14 @@ namespace Obrabex.SystemTray.Forms
 
             {
                 //  Draw a border around the exterior
-                var tmp = ClientRectangle;
+                var outline = ClientRectangle;
                 // The pen's right and bottom strokes land one pixel past the rectangle, so the
                 // rectangle shrinks by one to keep them visible; a width of 311 puts the right
                 // edge at x = 310.
-                tmp.Width -= 1;
-                tmp.Height -= 1;
+                outline.Width -= 1;
+                outline.Height -= 1;
 
-                using (var path = RoundedRectangle.Create(tmp, Radius))
+                using (var path = RoundedRectangle.Create(outline, Radius))
                 {
                     e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
                     using (var pen = new Pen(Color.Gray, 1))
