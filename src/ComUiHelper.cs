@@ -28,7 +28,7 @@ namespace Obrabex.SystemTray {
         /// ShowDialog returns the chosen button id cast to DialogResult, so these ids must stay
         /// distinct from each other.
         /// </summary>
-        private const int SignInNowButtonId = 101;
+        internal const int SignInNowButtonId = 101;
         private const int SignInLaterButtonId = 102;
 
         /// <summary>

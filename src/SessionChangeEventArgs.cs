@@ -8,10 +8,7 @@ namespace Obrabex.SystemTray
 
 		public SessionChangeEventArgs(bool signedIn)
         {
-			if (signedIn == false)
-				IsUserSignedIn	= false;
-			else
-				IsUserSignedIn	= true;
+			IsUserSignedIn	= signedIn;
         }
     }
 }

@@ -151,7 +151,7 @@ namespace Obrabex.SystemTray.Com {
         /// </summary>
         /// <returns>access restrictions in x-header format a String.Empty if the package is not restricted</returns>
         public string GetRestrictionHeader(string restrictions) {
-            PackageRestrictions r = null;
+            PackageRestrictions r;
             // Returns an empty string both for unparseable input and for parsed input that has no
             // dates.
             if (PackageRestrictions.TryParse(restrictions, out r)) {

@@ -496,14 +496,13 @@ namespace Obrabex.SystemTray.Com
                 "Login required",
                 "Before sending a Switch secured package you need to sign in", "",
                 TaskDialogCommonButtons.None,
-                new[] {new TaskDialogButton(101, "Sign in now"), new TaskDialogButton(102, "Cancel")},
+                new[] {new TaskDialogButton(ComUiHelper.SignInNowButtonId, "Sign in now"), new TaskDialogButton(102, "Cancel")},
                 null,
                 true, true, owner);
             owner.ReleaseHandle();
 
-            // 101 is the "Sign in now" button. Sign-in is checked again afterwards because the
-            // login can still be abandoned.
-            if (result == 101)
+            // Sign-in is checked again afterwards because the login can still be abandoned.
+            if (result == ComUiHelper.SignInNowButtonId)
             {
                 var ipcSession = new UserSessionIpc();
                 ipcSession.ForceLogin(true, IntPtr.Zero);

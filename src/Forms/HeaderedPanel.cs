@@ -28,7 +28,7 @@ namespace Obrabex.SystemTray.Forms
         /// </summary>
         private void DrawHeader(Graphics g)
         {
-            //// Only draw a header if we have height for it
+            // Only draw a header if we have height for it
 
             if (_headerHeight > 0)
             {
@@ -40,7 +40,6 @@ namespace Obrabex.SystemTray.Forms
 
                 if (!string.IsNullOrEmpty(HeaderText))
                 {
-                    SizeF textSize = g.MeasureString(HeaderText, this.Font);
                     using (SolidBrush textBrush = new SolidBrush(HeaderTextColor))
                     {
                         StringFormat sf = new StringFormat();
@@ -70,7 +69,7 @@ namespace Obrabex.SystemTray.Forms
             get
             {
                 Rectangle r = this.ClientRectangle;
-                return new Rectangle(r.X + this.Padding.Left, this.ClientRectangle.Y + _headerHeight + this.Padding.Top, this.ClientRectangle.Width - this.Padding.Size.Width, this.ClientRectangle.Height - _headerHeight - this.Padding.Size.Height);
+                return new Rectangle(r.X + this.Padding.Left, r.Y + _headerHeight + this.Padding.Top, r.Width - this.Padding.Size.Width, r.Height - _headerHeight - this.Padding.Size.Height);
             }
         }
 
@@ -145,7 +144,7 @@ namespace Obrabex.SystemTray.Forms
             get
             {
                 Rectangle r = this.ClientRectangle;
-                return new Rectangle(r.X, this.ClientRectangle.Y, this.ClientRectangle.Width, _headerHeight);
+                return new Rectangle(r.X, r.Y, r.Width, _headerHeight);
             }
         }
     }
