@@ -13,7 +13,7 @@ using RestrictionsDialog = Obrabex.Sdx.ControlsLibrary.PackageRestrictions;
 
 namespace Obrabex.SystemTray.Tests
 {
-    /// <summary>Jobs 8, 9 and 10: the COM classes the e-mail add-in and the viewer use.</summary>
+    /// <summary>The COM classes the e-mail add-in and the viewer use.</summary>
     [Collection("tray")]
     public class ComTests : IDisposable
     {

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Obrabex.SystemTray.Tests
 {
-    /// <summary>Job 5: package uploads and registrations run by the signed-in user's scheduler.</summary>
+    /// <summary>Package uploads and registrations run by the signed-in user's scheduler.</summary>
     [Collection("tray")]
     public class PackageTests : IDisposable
     {
