@@ -128,7 +128,7 @@ namespace Obrabex.SystemTray
     {
         private const int POPUPDELAY = 10;
         private readonly Form _form;
-        private readonly AsyncOperation _asyncOperations;
+        private readonly AsyncOperation _asyncOperation;
         private readonly int _popupDelay;
         private bool _formClosed;
         private Rectangle _rcForm = Rectangle.Empty;
@@ -140,12 +140,12 @@ namespace Obrabex.SystemTray
             _popupDelay = popupDelay;
             InitForm();
 
-            _asyncOperations = AsyncOperationManager.CreateOperation(null);
+            _asyncOperation = AsyncOperationManager.CreateOperation(null);
         }
 
         public void Show()
         {
-            _asyncOperations.Post(o => _form.Show(), null);
+            _asyncOperation.Post(o => _form.Show(), null);
 
             Scroll();
             Delay();
@@ -192,7 +192,7 @@ namespace Obrabex.SystemTray
             int wa = SystemInformation.WorkingArea.Bottom - _rcForm.Height - 5;
             for (int y = _form.Location.Y; y >= wa; y = y - 5)
             {
-                _asyncOperations.Post(o =>
+                _asyncOperation.Post(o =>
                                           {
                                               _form.Location = new Point(_form.Location.X, (int)o);
                                               _rcForm = new Rectangle(_form.Location, _form.Size);
@@ -207,7 +207,7 @@ namespace Obrabex.SystemTray
 
            for (int y = _form.Location.Y; y <= wa; y = y + 5)
            {
-               _asyncOperations.Post(o =>
+               _asyncOperation.Post(o =>
                {
                    _form.Location = new Point(_form.Location.X, (int)o);
                    _rcForm = new Rectangle(_form.Location, _form.Size);
@@ -222,7 +222,7 @@ namespace Obrabex.SystemTray
 
             for (int x = _form.Location.X; x <= wa; x = x + 5)
             {
-                _asyncOperations.Post(o =>
+                _asyncOperation.Post(o =>
                     {
                         _form.Location = new Point((int)o, _form.Location.Y);
                         _rcForm = new Rectangle(_form.Location, _form.Size);
@@ -275,17 +275,17 @@ namespace Obrabex.SystemTray
             {
                 if (_rcForm.Contains(System.Windows.Forms.Cursor.Position))
                 {
-                    _asyncOperations.Post(o => _form.Opacity = 1.0, null);
+                    _asyncOperation.Post(o => _form.Opacity = 1.0, null);
                     return false;
                 }
                 else
                 {
-                    _asyncOperations.Post(o => _form.Opacity = (double)o, d);
+                    _asyncOperation.Post(o => _form.Opacity = (double)o, d);
                     Thread.Sleep(50);
                 }
             }
 
-            _asyncOperations.Post(o => _form.Close(), null);
+            _asyncOperation.Post(o => _form.Close(), null);
             return true;
         }
 

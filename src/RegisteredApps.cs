@@ -20,15 +20,15 @@ namespace Obrabex.SystemTray
 		{
 			if (SessionManager.IsUserSignedIn)
 			{
-				SendLogoffNotification(SessionManager.Current.UserAccountInformation, true);
+				SendLoginEvent(SessionManager.Current.UserAccountInformation, true);
 			}
 			else
 			{
-				SendLogoffNotification(null, false);
+				SendLoginEvent(null, false);
 			}
 		}
 
-		static void SendLogoffNotification(UserAccountInfo userAccountInfo, bool loginEvent)
+		static void SendLoginEvent(UserAccountInfo userAccountInfo, bool loginEvent)
 		{
 			RegisteredApp[] apps;
 			lock (_lock)
@@ -51,7 +51,7 @@ namespace Obrabex.SystemTray
 					}
 					catch (RemotingException re)
 					{
-						Trace.WriteLine(String.Format("[SendLogoffNotification] {0} : {1} ", app, re.Message));
+						Trace.WriteLine(String.Format("[SendLoginEvent] {0} : {1} ", app, re.Message));
 						_apps.Remove(app.Id);
 					}
 				}
